@@ -122,6 +122,9 @@ namespace MemoFloat {
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
+            // Starts at the saved spot, so a hide or quit before the first show writes it back
+            // unchanged.
+            Location = new Point(Cfg.X, Cfg.Y);
             BackColor = Theme.Background;
             DoubleBuffered = true;
             KeyPreview = true;
