@@ -53,8 +53,11 @@ namespace MemoFloat {
         /// Opens the server's page, which lists every note, in the default browser.
         /// </summary>
         public void OpenWeb() {
-            try { System.Diagnostics.Process.Start(server + "/"); }
-            catch (Exception e) { Float.Log("web    FAIL " + e.Message); }
+            try {
+                // Mono's shell execute opens no URL, so on Linux the desktop's opener is called.
+                if (Environment.OSVersion.Platform == PlatformID.Unix) System.Diagnostics.Process.Start("xdg-open", server + "/");
+                else System.Diagnostics.Process.Start(server + "/");
+            } catch (Exception e) { Float.Log("web    FAIL " + e.Message); }
         }
 
         static byte[] Json(object o) { return Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(o)); }
