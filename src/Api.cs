@@ -1,7 +1,7 @@
 /*
- * HTTP client of the note server. Every call posts to <server>/api/... and reads one string
- * from the JSON object it gets back; a failure becomes null plus a short reason in err: the server's own "error" text when it
- * sends one, otherwise what went wrong on the way. Login keeps the token the server hands out and
+ * HTTP client of the note server. Every call posts to <server>/api/... and reads one string from
+ * the JSON object it gets back; a failure becomes null plus a short reason in err: the server's own
+ * "error" text when it sends one, otherwise what went wrong on the way. Login keeps the token the server hands out and
  * sends it with every later call. An instance that holds no token yet logs in first with the
  * password that Upload or Create is given.
  */
@@ -80,24 +80,27 @@ namespace MemoFloat {
             } catch (WebException e) {
                 var resp = e.Response as HttpWebResponse;
                 if (resp == null) { err = "连不上服务器：" + e.Message; return null; }
-                using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) text = rd.ReadToEnd();
-                err = "服务器返回 " + (int)resp.StatusCode;
-                try {
-                    var o = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
-                    if (o != null && o.ContainsKey("error")) err = o["error"] as string;
-                } catch { }
+                using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                    err = Read(rd.ReadToEnd(), "error") ?? "服务器返回 " + (int)resp.StatusCode;
                 return null;
             } catch (Exception e) {
                 err = "请求失败：" + e.Message;
                 return null;
             }
+            string v = Read(text, key);
+            if (v == null) err = "服务器的回答看不懂";
+            return v;
+        }
+
+        /// <summary>
+        /// The string under key in a JSON object, or null when the text is no such object.
+        /// </summary>
+        static string Read(string json, string key) {
             try {
-                var r = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
+                var o = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
                 object v;
-                if (r != null && r.TryGetValue(key, out v) && v is string) return (string)v;
-            } catch { }
-            err = "服务器的回答看不懂";
-            return null;
+                return o != null && o.TryGetValue(key, out v) ? v as string : null;
+            } catch { return null; }
         }
     }
 }
