@@ -58,7 +58,7 @@ namespace MemoFloat.Tests {
         public Float Panel;
         public IconForm Icon;
         public int ExitCode = -1;
-        readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
         static readonly BlockingCollection<App> starts = new BlockingCollection<App>();
 
         static App() {
@@ -66,7 +66,7 @@ namespace MemoFloat.Tests {
             var ui = new Thread(() => {
                 foreach (App a in starts.GetConsumingEnumerable()) {
                     a.ExitCode = (int)main.Invoke(null, new object[] { new string[0] });
-                    a.ended.Set();
+                    a.Ended.Set();
                 }
             });
             ui.SetApartmentState(ApartmentState.STA);
@@ -138,8 +138,8 @@ namespace MemoFloat.Tests {
         public string Status { get { return Do(() => (string)Get(Panel, "status")); } }
 
         public void Dispose() {
-            if (!ended.IsSet) Do(() => Panel.QuitPublic());
-            Assert.True(ended.Wait(10000), "the message loop did not end");
+            if (!Ended.IsSet) Do(() => Panel.QuitPublic());
+            Assert.True(Ended.Wait(10000), "the message loop did not end");
         }
     }
 

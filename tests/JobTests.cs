@@ -263,7 +263,7 @@ namespace MemoFloat.Tests {
 
                 Point at = app.Do(() => app.Panel.Location);
                 app.Do(() => App.MenuClick(app.Icon.ContextMenuStrip, "退出"));
-                app.Dispose();
+                Assert.True(app.Ended.Wait(10000));
                 Assert.Equal(0, app.ExitCode);
                 Assert.False(((NotifyIcon)App.Get(app.Panel, "tray")).Visible);
                 Config c = Config.Load();
