@@ -76,8 +76,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         path = urlparse(self.path).path
-        if path.startswith("/images/") and path[len("/images/"):] in images:
-            ctype, data, _, _ = images[path[len("/images/"):]]
+        image_id = path[len("/images/"):]
+        if path.startswith("/images/") and image_id in images:
+            ctype, data, _, _ = images[image_id]
             return self.answer(200, data, ctype)
         if path != "/":
             return self.answer(404, {"error": "没有这个页面"})
