@@ -767,18 +767,17 @@ namespace MemoFloat {
                 string no, err;
                 api.Create(text, ids, pw, out no, out err);
                 // On error the text and images are kept so the user can retry. On success the
-                // status shows the returned entry number and time, and the compose area is
-                // cleared.
+                // status shows the returned entry number and time, and what was sent is cleared;
+                // text typed or images attached meanwhile stay for the next entry.
                 BeginInvoke((MethodInvoker)delegate {
                     busy = false; btnSave.Enabled = true;
                     if (err != null) { SetStatus("没保存上：" + err, Theme.Danger); return; }
                     string when = DateTime.Now.ToString("HH:mm");
                     SetStatus("已记录 № " + no + " · " + when, Theme.SuccessColor);
-                    txt.Clear();
-                    // The chips are removed from the row before the list is cleared, so no
+                    if (txt.Text.Trim() == text) txt.Clear();
+                    // The sent chips are removed from the row as well as the list, so no
                     // thumbnails stay on screen.
-                    foreach (var c in chips) chipRow.Controls.Remove(c);
-                    chips.Clear();
+                    foreach (var c in chips.FindAll(k => ids.Contains(k.Id))) { chipRow.Controls.Remove(c); chips.Remove(c); c.Dispose(); }
                     ApplyMode();
                     txt.Focus();
                     if (Cfg.HideAfterSave) HideWindow();

@@ -194,12 +194,20 @@ namespace MemoFloat.Tests {
                         App.Call(chips[1], "OnClick", EventArgs.Empty);
                     });
                     Assert.Equal(new[] { keep }, app.Do(() => chips.ConvertAll(c => c.Id).ToArray()));
-                    app.Key(Keys.Return);
+                    // What is typed or attached while the save is on its way stays for the next one.
+                    string later = api.Upload(new byte[] { 7 }, "image/png", 4, 4, "pw", out err);
+                    app.Do(() => {
+                        app.Key(Keys.Return);
+                        Txt(app).Text = "typed later";
+                        App.Call(app.Panel, "AddChip", later, new Bitmap(64, 44));
+                    });
                     app.Wait(() => app.Status.StartsWith("已记录"));
-                    Assert.Empty(chips);
+                    Assert.Equal(new[] { later }, app.Do(() => chips.ConvertAll(c => c.Id).ToArray()));
+                    Assert.Equal("typed later", app.Do(() => Txt(app).Text));
                     string page = server.Page();
                     Assert.Contains("/images/" + keep, page);
                     Assert.DoesNotContain("/images/" + drop, page);
+                    Assert.DoesNotContain("/images/" + later, page);
                 }
             }
         }
