@@ -46,5 +46,11 @@ namespace MemoFloat {
             Image = thumb;
             Cursor = Cursors.Hand;
         }
+
+        // The thumbnail belongs to the chip and goes with it.
+        protected override void Dispose(bool disposing) {
+            if (disposing && Image != null) Image.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

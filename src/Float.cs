@@ -91,6 +91,7 @@ namespace MemoFloat {
         /// create.
         /// </summary>
         private bool busy;
+        private int uploading;
         /// <summary>
         /// Last status text and colour, kept in fields so ApplyMode can restore or replace them
         /// when the view switches.
@@ -326,13 +327,14 @@ namespace MemoFloat {
                 txt.SetBounds(16, y + 4, pw - 32, 104);
                 hint.SetBounds(18, y, pw - 32 - 6, 30);
                 y += 4 + 110;
-                // The thumbnails form one 46-pixel row, each 64 by 44 pixels and placed 70 pixels
-                // apart.
+                // The thumbnails, each 64 by 44 pixels and placed 70 pixels apart, fill rows of six
+                // that lie 50 pixels apart, so all twelve fit the row's 436-pixel width.
                 if (chips.Count > 0) {
-                    chipRow.SetBounds(16, y, pw - 32, 46);
+                    int rows = (chips.Count + 5) / 6;
+                    chipRow.SetBounds(16, y, pw - 32, rows * 50 - 4);
                     int x = 0;
-                    foreach (var c in chips) { c.SetBounds(x, 0, 64, 44); x += 64 + 6; }
-                    y += 4 + 46 + 6;
+                    foreach (var c in chips) { c.SetBounds(x % 420, x / 420 * 50, 64, 44); x += 64 + 6; }
+                    y += 4 + rows * 50 - 4 + 6;
                 }
                 btnSave.SetBounds(pw - 16 - 88, y, 88, 34);
                 // Compose mode fills in the default status only when there is none, so a save or
@@ -689,21 +691,23 @@ namespace MemoFloat {
                     if (png.Length > 12 * 1024 * 1024) {
                         SetStatus("图片太大（单张最大 12MB）", Theme.Danger); return true;
                     }
-                    // Counts only chips that already exist; a chip is added only after the server
-                    // answers.
-                    if (chips.Count >= 12) { SetStatus("一条最多 12 张图", Theme.Danger); return true; }
+                    // A chip is added only after the server answers, so the uploads still on their
+                    // way count too.
+                    if (chips.Count + uploading >= 12) { SetStatus("一条最多 12 张图", Theme.Danger); return true; }
 
                     SetStatus("图片上传中…", Theme.TextMuted);
                     // The thumbnail and dimensions are taken here on the UI thread because bmp is
                     // disposed when the using block ends, which can happen before the worker runs.
                     var thumb = MakeThumb(bmp, 64, 44);
                     int w = bmp.Width, h = bmp.Height;
+                    uploading++;
                     System.Threading.ThreadPool.QueueUserWorkItem(delegate {
                         string err;
                         string id = api.Upload(png, "image/png", w, h, Cfg.Password, out err);
                         // Back on the UI thread, a null id means failure and err gives the reason;
                         // otherwise the chip is added with the server's id.
                         BeginInvoke((MethodInvoker)delegate {
+                            uploading--;
                             if (id == null) { Log("paste  image FAIL " + (err ?? "未知错误")); SetStatus("图片上传失败：" + (err ?? "未知错误"), Theme.Danger); return; }
                             Log("paste  image ok " + id);
                             AddChip(id, thumb);
@@ -742,7 +746,7 @@ namespace MemoFloat {
         /// </summary>
         void AddChip(string id, Bitmap thumb) {
             var chip = new ChipBox(id, thumb);
-            chip.Click += (s, e) => { chips.Remove(chip); chipRow.Controls.Remove(chip); ApplyMode(); };
+            chip.Click += (s, e) => { chips.Remove(chip); chipRow.Controls.Remove(chip); chip.Dispose(); ApplyMode(); };
             chips.Add(chip);
             chipRow.Controls.Add(chip);
             ApplyMode();
