@@ -330,11 +330,11 @@ namespace MemoFloat {
                 // The thumbnails, each 64 by 44 pixels and placed 70 pixels apart, fill rows of six
                 // that lie 50 pixels apart, so all twelve fit the row's 436-pixel width.
                 if (chips.Count > 0) {
-                    int rows = (chips.Count + 5) / 6;
-                    chipRow.SetBounds(16, y, pw - 32, rows * 50 - 4);
+                    int rowHeight = (chips.Count + 5) / 6 * 50 - 4;
+                    chipRow.SetBounds(16, y, pw - 32, rowHeight);
                     int x = 0;
                     foreach (var c in chips) { c.SetBounds(x % 420, x / 420 * 50, 64, 44); x += 64 + 6; }
-                    y += 4 + rows * 50 - 4 + 6;
+                    y += 4 + rowHeight + 6;
                 }
                 btnSave.SetBounds(pw - 16 - 88, y, 88, 34);
                 // Compose mode fills in the default status only when there is none, so a save or
