@@ -1,9 +1,9 @@
 /*
  * HTTP client of the note server. Every call posts to <server>/api/... and reads one string from
  * the JSON object it gets back; a failure becomes null plus a short reason in err: the server's own
- * "error" text when it sends one, otherwise what went wrong on the way. Login keeps the token the server hands out and
- * sends it with every later call. An instance that holds no token yet logs in first with the
- * password that Upload or Create is given.
+ * "error" text when it sends one, otherwise what went wrong on the way. Login keeps the token the
+ * server hands out and sends it with every later call. An instance that holds no token yet logs in
+ * first with the password that Upload or Create is given.
  */
 using System;
 using System.Collections.Generic;
