@@ -28,10 +28,10 @@ namespace MemoFloat {
                     // use the whole string as the password. Without a '|', the password is empty.
                     string[] parts = a.Substring("--selftest=".Length).Split('|');
                     string creds = parts.Length > 1 ? parts[1] : "";
-                    string user2 = "admin", pass2 = creds;
+                    string user = "admin", password = creds;
                     int c = creds.IndexOf(':');
-                    if (c > 0) { user2 = creds.Substring(0, c); pass2 = creds.Substring(c + 1); }
-                    return SelfTest(parts[0], user2, pass2);
+                    if (c > 0) { user = creds.Substring(0, c); password = creds.Substring(c + 1); }
+                    return SelfTest(parts[0], user, password);
                 }
             }
             foreach (string a in args) {
@@ -52,8 +52,7 @@ namespace MemoFloat {
             Float panel = new Float();
             // Reading Handle forces the panel's native window to exist even though the panel is
             // not shown.
-            IntPtr keep = panel.Handle;      // ensure the native handle exists
-            GC.KeepAlive(keep);
+            GC.KeepAlive(panel.Handle);      // ensure the native handle exists
             IconForm icon = new IconForm(panel.Cfg, panel);
             panel.PanelIcon = icon;
             icon.Show();
@@ -87,8 +86,8 @@ namespace MemoFloat {
                     }
                 }
                 string upErr;
-                string url = api.Upload(png, "image/png", w, h, password, out upErr);
-                log.AppendLine("upload   = " + (url != null ? "OK " + url : "FAIL " + upErr));
+                string imageId = api.Upload(png, "image/png", w, h, password, out upErr);
+                log.AppendLine("upload   = " + (imageId != null ? "OK " + imageId : "FAIL " + upErr));
 
                 // Fresh instance: no cached token, same as a brand-new client
                 // install.
@@ -96,13 +95,13 @@ namespace MemoFloat {
                 string coldErr;
                 // The cold upload result is only logged; it feeds neither create nor the exit
                 // code.
-                string colando = cold.Upload(png, "image/png", w, h, password, out coldErr);
-                log.AppendLine("upload-cold = " + (colando != null ? "OK " + colando : "FAIL " + coldErr));
+                string coldImageId = cold.Upload(png, "image/png", w, h, password, out coldErr);
+                log.AppendLine("upload-cold = " + (coldImageId != null ? "OK " + coldImageId : "FAIL " + coldErr));
 
                 List<string> imgs = new List<string>();
                 // Create runs with an empty image list when the warm upload failed, so it is still
                 // tested.
-                if (url != null) imgs.Add(url);
+                if (imageId != null) imgs.Add(imageId);
                 string cNum, cErr;
                 string created = api.Create("客户端自检 " + DateTime.Now.ToString("HH:mm:ss") + " #自检", imgs, password, out cNum, out cErr);
                 log.AppendLine("create   = " + (created != null ? "OK № " + cNum : "FAIL " + cErr));
