@@ -299,19 +299,18 @@ namespace MemoFloat {
         /// mode gives Height = 298 + 34 = 332.
         /// </summary>
         void ApplyMode() {
-            bool set = settingsMode;
-            setup.Visible = set;
-            txt.Visible = !set;
-            hint.Visible = !set && txt.Text.Length == 0;
-            btnSave.Visible = !set;
-            chipRow.Visible = !set && chips.Count > 0;
+            setup.Visible = settingsMode;
+            txt.Visible = !settingsMode;
+            hint.Visible = !settingsMode && txt.Text.Length == 0;
+            btnSave.Visible = !settingsMode;
+            chipRow.Visible = !settingsMode && chips.Count > 0;
             statusLabel.Visible = true;
 
-            int pw = 468;
+            int panelWidth = 468;
             int y = 54;
 
-            if (set) {
-                setup.SetBounds(16, y + 4, pw - 32, 232);
+            if (settingsMode) {
+                setup.SetBounds(16, y + 4, panelWidth - 32, 232);
                 y += 4 + 240;
                 // In setup mode an empty or success status is replaced by a server hint, so an old
                 // saved message does not linger; an error status is kept.
@@ -324,19 +323,19 @@ namespace MemoFloat {
                 statusY = y;
                 Height = y + 18 + 16;
             } else {
-                txt.SetBounds(16, y + 4, pw - 32, 104);
-                hint.SetBounds(18, y, pw - 32 - 6, 30);
+                txt.SetBounds(16, y + 4, panelWidth - 32, 104);
+                hint.SetBounds(18, y, panelWidth - 32 - 6, 30);
                 y += 4 + 110;
                 // The thumbnails, each 64 by 44 pixels and placed 70 pixels apart, fill rows of six
                 // that lie 50 pixels apart, so all twelve fit the row's 436-pixel width.
                 if (chips.Count > 0) {
                     int rowHeight = (chips.Count + 5) / 6 * 50 - 4;
-                    chipRow.SetBounds(16, y, pw - 32, rowHeight);
+                    chipRow.SetBounds(16, y, panelWidth - 32, rowHeight);
                     int x = 0;
                     foreach (var c in chips) { c.SetBounds(x % 420, x / 420 * 50, 64, 44); x += 64 + 6; }
                     y += 4 + rowHeight + 6;
                 }
-                btnSave.SetBounds(pw - 16 - 88, y, 88, 34);
+                btnSave.SetBounds(panelWidth - 16 - 88, y, 88, 34);
                 // Compose mode fills in the default status only when there is none, so a save or
                 // paste result survives the re-layout.
                 if (status.Length == 0) { status = "点桌面小图标打开 · Esc 收起"; statusColor = Theme.TextMuted; }
@@ -345,7 +344,7 @@ namespace MemoFloat {
                 Height = y + 18 + 16;
             }
 
-            statusLabel.SetBounds(16, statusY, pw - 32, 18);
+            statusLabel.SetBounds(16, statusY, panelWidth - 32, 18);
             statusLabel.Text = status;
             statusLabel.ForeColor = statusColor;
             ApplyRegion();
