@@ -450,11 +450,11 @@ namespace MemoFloat {
         // ---------------------------------------------------------------- 全局快捷键
 
         protected override void OnHandleCreated(EventArgs e) {
-            // Registers Ctrl+Alt+M (virtual key 0x4D) for this window's handle. A failure, such as
-            // another program already holding the combination, is only logged.
+            // Registers Ctrl+Alt+M for this window's handle. A failure, such as another program
+            // already holding the combination, is only logged.
             base.OnHandleCreated(e);
             bool ok = false;
-            try { ok = RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, 0x4D); }
+            try { ok = RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, (uint)Keys.M); }
             catch { }
             Log("start  hotkey=" + (ok ? "ok" : "FAIL") + "  server=" + Cfg.Server + "  configured=" + (Cfg.Password.Length > 0));
         }
