@@ -18,7 +18,7 @@ namespace MemoFloat {
         /// Side length in pixels of the square client area, also used by PlaceIcon for the default
         /// position and the clamping bounds.
         /// </summary>
-        const int S = 46;
+        const int Side = 46;
         public Config Cfg;
         public Float Panel;
         /// <summary>
@@ -40,7 +40,7 @@ namespace MemoFloat {
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hWnd, IntPtr pid);
         [DllImport("kernel32.dll")] static extern uint GetCurrentThreadId();
-        [DllImport("user32.dll")] static extern bool AttachThreadInput(uint a, uint b, bool f);
+        [DllImport("user32.dll")] static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
 
         public IconForm(Config cfg, Float panel) {
             Cfg = cfg;
@@ -50,7 +50,7 @@ namespace MemoFloat {
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
-            ClientSize = new Size(S, S);
+            ClientSize = new Size(Side, Side);
             Float.Log("icon   ctor  size=" + ClientSize);
             BackColor = Theme.Background;
             DoubleBuffered = true;
@@ -98,7 +98,7 @@ namespace MemoFloat {
             base.OnShown(e);
             // Re-assert the size once the native handle exists and pin the
             // region again.
-            ClientSize = new Size(S, S);
+            ClientSize = new Size(Side, Side);
             ApplyRegion();
             PlaceIcon();
             Float.Log("icon   shown bounds=" + Bounds + " client=" + ClientSize);
@@ -121,13 +121,13 @@ namespace MemoFloat {
             // area's right or bottom edge; example: a 1920x1040 working area at the origin gives x
             // = 1920-46-22 = 1852 and y = (1040-46)/2 = 497.
             if (x < 0 || y < 0 || x > r.Right + 200 || y > r.Bottom + 200) {
-                x = r.Right - S - 22;
-                y = r.Top + (r.Height - S) / 2;   // right edge, vertically centred
+                x = r.Right - Side - 22;
+                y = r.Top + (r.Height - Side) / 2;   // right edge, vertically centred
             }
             // Clamping lets the window overhang each edge by at most 10 px; example: a saved x of
             // 1900 becomes min(1900, 1920-46+10) = 1884.
-            x = Math.Max(r.Left - 10, Math.Min(x, r.Right - S + 10));
-            y = Math.Max(r.Top - 10, Math.Min(y, r.Bottom - S + 10));
+            x = Math.Max(r.Left - 10, Math.Min(x, r.Right - Side + 10));
+            y = Math.Max(r.Top - 10, Math.Min(y, r.Bottom - Side + 10));
             Location = new Point(x, y);
         }
 
