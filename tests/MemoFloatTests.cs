@@ -1,6 +1,6 @@
 /*
- * One test a job of JOBS.md (J1-J10), each through MemoFloat as a user starts it, then the rules
- * those jobs rest on.
+ * One test for each thing a user does with MemoFloat, run through the program as a user starts it,
+ * then tests of the rules those rest on.
  */
 using System;
 using System.Collections.Generic;
@@ -14,11 +14,11 @@ using Microsoft.Win32;
 using Xunit;
 
 namespace MemoFloat.Tests {
-    public class JobTests {
+    public class MemoFloatTests {
         static readonly Point Inside = new Point(20, 20);
 
         [Fact]
-        public void J1_StartShowsOnlyTheIconAndOpensSetupWithoutPassword() {
+        public void StartShowsOnlyTheIconAndOpensSetupWithoutPassword() {
             App.Reset(null);
             using (var app = new App()) {
                 app.Do(() => {
@@ -34,7 +34,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J2_IconClickHotkeyEscCloseAndAltF4ToggleThePanel() {
+        public void IconClickHotkeyEscCloseAndAltF4ToggleThePanel() {
             App.Reset(new Config { Server = "http://127.0.0.1:9", Password = "pw" });
             using (var app = new App()) {
                 Func<bool> shown = () => app.Do(() => app.Panel.Visible);
@@ -93,7 +93,7 @@ namespace MemoFloat.Tests {
         static Config Connected(NoteServer server) { return new Config { Server = server.Url, Username = "admin", Password = "pw" }; }
 
         [Fact]
-        public void J3_ConnectAddsHttpSavesTheSettingsAndSwitchesToCompose() {
+        public void ConnectAddsHttpSavesTheSettingsAndSwitchesToCompose() {
             using (var server = new NoteServer()) {
                 App.Reset(null);
                 using (var app = new App()) {
@@ -133,7 +133,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J4_EnterSavesTheTrimmedNoteAndShowsTheServersNumber() {
+        public void EnterSavesTheTrimmedNoteAndShowsTheServersNumber() {
             using (var server = new NoteServer()) {
                 App.Reset(Connected(server));
                 using (var app = new App()) {
@@ -175,7 +175,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J5_AnUploadedImagesChipGoesOutWithTheNextSaveAndTextPasteStillWorks() {
+        public void AnUploadedImagesChipGoesOutWithTheNextSaveAndTextPasteStillWorks() {
             using (var server = new NoteServer()) {
                 App.Reset(Connected(server));
                 using (var app = new App()) {
@@ -213,7 +213,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J6_EveryWebEntryOpensTheServersPageListingTheNotes() {
+        public void EveryWebEntryOpensTheServersPageListingTheNotes() {
             using (var server = new NoteServer()) {
                 string no, err;
                 new Api(server.Url) { Username = "admin" }.Create("网页上能看到", new List<string>(), "pw", out no, out err);
@@ -242,7 +242,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J7_MenuSettingsApplyAndPersistAndQuitEndsTheProgram() {
+        public void MenuSettingsApplyAndPersistAndQuitEndsTheProgram() {
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
             Registry.CurrentUser.CreateSubKey(run).Dispose();   // Mono has no Run key until one is made
             App.Reset(new Config { Server = "http://127.0.0.1:9", Password = "pw" });
@@ -280,7 +280,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J8_DraggedIconAndPanelPositionsAreSavedAndRestored() {
+        public void DraggedIconAndPanelPositionsAreSavedAndRestored() {
             App.Reset(new Config { Server = "http://127.0.0.1:9", Password = "pw" });
             Point icon, panel;
             using (var app = new App()) {
@@ -305,7 +305,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J9_SelfTestLogsInUploadsTwiceAndCreatesNumberedNotes() {
+        public void SelfTestLogsInUploadsTwiceAndCreatesNumberedNotes() {
             using (var server = new NoteServer()) {
                 string output;
                 Assert.Equal(0, Exe.Run("\"--selftest=" + server.Url + "|admin:pw\"", out output));
@@ -347,7 +347,7 @@ namespace MemoFloat.Tests {
         }
 
         [Fact]
-        public void J10_ShotRendersEachViewToAPng() {
+        public void ShotRendersEachViewToAPng() {
             string png = Path.Combine(Path.GetTempPath(), "memofloat-shot.png");
             foreach (var view in new[] { Tuple.Create("", 244), Tuple.Create(" --mode=settings", 332), Tuple.Create(" --demo", 300) }) {
                 File.Delete(png);
